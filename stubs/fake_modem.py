@@ -31,8 +31,6 @@ def main():
         while b"\r" in line:
             cmd, line = line.split(b"\r", 1)
             cmd = cmd.strip().decode("ascii", "replace")
-            if cmd == "":
-                continue
             if cmd in ("AT", "AT+VCID=1"):
                 os.write(master, b"\r\nOK\r\n")
             else:

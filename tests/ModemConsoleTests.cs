@@ -50,14 +50,13 @@ namespace modem_console
             string dir = NewFolder();
             string xmlPath = Path.Combine(dir, "output.xml");
             Process modem = Start("python3", "\"" + Path.Combine(StubsFolder(), "fake_modem.py") + "\" COM3 5551234 5559876", dir);
-            Process program = null;
             try
             {
                 for (int i = 0; i < 50 && !File.Exists(Path.Combine(dir, "COM3")); i++)
                 {
                     Thread.Sleep(100);
                 }
-                program = StartProgram(dir);
+                Process program = StartProgram(dir);
                 string resp = null;
                 for (int i = 0; i < 60 && (resp == null || !resp.Contains("5559876")); i++)
                 {
@@ -78,10 +77,6 @@ namespace modem_console
             finally
             {
                 modem.Kill();
-                if (program != null && !program.HasExited)
-                {
-                    program.Kill();
-                }
             }
         }
 
