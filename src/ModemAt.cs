@@ -36,7 +36,7 @@ namespace modem_console
             {
                 _serialPort.Open();
             }
-            catch (System.IO.IOException a) { 
+            catch (Exception a) when (a is System.IO.IOException || a is UnauthorizedAccessException) { 
                 strError = a.Message;
                 return null;
             }
@@ -102,6 +102,7 @@ namespace modem_console
                 new XElement("resp", cmd));
             tag.WriteTo(writer);
             writer.Close();
+            toReturn = true;
             return toReturn;
         }
 
@@ -124,7 +125,7 @@ namespace modem_console
             {
                 _serialPort.Open();
             }
-            catch (System.IO.IOException e)
+            catch (Exception e) when (e is System.IO.IOException || e is UnauthorizedAccessException)
             {
                 strError = e.Message;
                 return (-1);

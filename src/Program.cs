@@ -42,6 +42,7 @@ namespace modem_console
                 }
 
             }
+            modemDevice.SetDev(pd[lastDev]);
             System.Console.WriteLine("[+] Monitoring " + pd[lastDev]);
             string tempLog;
             // A fixed file name in the temp folder, so each run overwrites the previous output.
