@@ -96,14 +96,12 @@ namespace modem_console
         /// </summary>
         public bool RespToXml(string fullPath, string cmd)
         {
-            bool toReturn = false;
             XmlWriter writer = XmlWriter.Create(fullPath);
             XElement tag = new XElement("modem",
                 new XElement("resp", cmd));
             tag.WriteTo(writer);
             writer.Close();
-            toReturn = true;
-            return toReturn;
+            return true;
         }
 
         public string GetResp()
