@@ -53,9 +53,7 @@ namespace modem_console
             {
                 if (modemDevice.NmbrResponse() != 0)
                 {
-                    string err;
-                    err = modemDevice.GetError();
-                    System.Console.WriteLine("[!] ERROR:: " + err);
+                    System.Console.WriteLine("[!] ERROR:: " + modemDevice.GetError());
                     // Retries at once, so a port that cannot be opened produces repeated error
                     // lines.
                     continue;
